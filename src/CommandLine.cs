@@ -22,7 +22,7 @@ namespace WelsaTec.OCR
                 }
                 if (args.Contains("--list-languages"))
                 {
-                    foreach (var language in broker.ListLanguages()) Console.WriteLine(language.tag + "\t" + language.name);
+                    foreach (var installed in broker.ListLanguages()) Console.WriteLine(installed.tag + "\t" + installed.name);
                     return 0;
                 }
                 // Schedule removal is handled before the language lookup, so it works even when no

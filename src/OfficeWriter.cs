@@ -58,7 +58,7 @@ namespace WelsaTec.OCR
                                 .Append("pt\"><v:imagedata r:id=\"").Append(relationship)
                                 .Append("\"/></v:shape></w:pict></w:r></w:p>");
                         }
-                        List<LayoutBlock> blocks = LayoutAnalyzer.Analyze(page);
+                        IList<LayoutBlock> blocks = LayoutAnalyzer.Analyze(page);
                         foreach (LayoutBlock block in blocks)
                         {
                             // Block types are matched by exact, case-sensitive string; any type

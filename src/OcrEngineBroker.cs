@@ -91,7 +91,10 @@ namespace WelsaTec.OCR
             // Called only for its checking; a selection invalid for a single page fails here
             // before any OCR runs.
             PageSelection.Select(pageSelection, 1);
-            return Stamp(RecognizeSingle(Prepare(inputPath, cacheFolder, options, token), language, cacheFolder, token), options);
+            // The script names the prepared copy as the source, so the input is put back.
+            IList<OcrResultData> single = RecognizeSingle(Prepare(inputPath, cacheFolder, options, token), language, cacheFolder, token);
+            foreach (OcrResultData r in single) r.SourcePath = inputPath;
+            return Stamp(single, options);
         }
         private static IList<OcrResultData> Stamp(IList<OcrResultData> results, PreprocessOptions options)
         {

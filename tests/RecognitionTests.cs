@@ -51,6 +51,29 @@ namespace WelsaTec.OCR.Tests
         }
 
         [Fact]
+        public void EnhanceFindsTheWordsOfASparsePage()
+        {
+            string folder = TestFiles.Folder(), output, error;
+            string image = TestFiles.Page(Path.Combine(folder, "sparse.png"), "Invoice number 4711");
+            Assert.Equal(0, Run(out output, out error, "--ocr", image, "--output", Path.Combine(folder, "sparse.txt"), "--enhance"));
+            string text = File.ReadAllText(Path.Combine(folder, "sparse.txt"));
+            Assert.Contains("sparse.png", text);
+            Assert.Contains("Invoice number 4711", text);
+        }
+
+        [Fact]
+        public void CleanPageWordsGetTheirConfidenceFromTheProbe()
+        {
+            string folder = TestFiles.Folder(), output, error;
+            string image = TestFiles.Page(Path.Combine(folder, "clean.png"), "Delivery note", "Customer copy");
+            Assert.Equal(0, Run(out output, out error, "--ocr", image, "--output", Path.Combine(folder, "clean.json"), "--format", "JSON"));
+            var reasons = System.Text.RegularExpressions.Regex.Matches(File.ReadAllText(Path.Combine(folder, "clean.json")), "\"ConfidenceReason\":\"([^\"]*)\"")
+                .Cast<System.Text.RegularExpressions.Match>().Select(m => m.Groups[1].Value).ToList();
+            Assert.Equal(4, reasons.Count);
+            Assert.All(reasons, r => Assert.StartsWith("stability:text=1.00", r));
+        }
+
+        [Fact]
         public void PagesSelectOneFrameOfTiffAndOnePageOfPdf()
         {
             string folder = TestFiles.Folder(), output, error;

@@ -390,7 +390,7 @@ namespace WelsaTec.OCR
                             // Only dark pixels, below 180, that are at least 25 darker than the
                             // pixel above count. These are the top edges of text strokes.
                             if (lum >= 180 || prev - lum <= 24) continue;
-                            var projected = (int)Math.Round(y + slope * x + offset);
+                            var projected = (int)Math.Round(y - slope * x + offset);
                             if (projected >= 0 && projected < rows.Length) rows[projected]++;
                         }
                     }

@@ -11,9 +11,14 @@ namespace WelsaTec.OCR.Tests
     /// <summary>Makes the pages the tests recognize: black text in Noto Sans, the bundled font, on white.</summary>
     static class TestFiles
     {
+        static readonly string Root = Path.Combine(Path.GetTempPath(), "welsatec-tests");
+
+        /// <summary>The folders of the previous run are removed once, when the first test asks for a folder.</summary>
+        static TestFiles() { try { Directory.Delete(Root, true); } catch { } }
+
         internal static string Folder()
         {
-            string folder = Path.Combine(Path.GetTempPath(), "welsatec-tests-" + Guid.NewGuid().ToString("N"));
+            string folder = Path.Combine(Root, Guid.NewGuid().ToString("N"));
             Directory.CreateDirectory(folder);
             return folder;
         }

@@ -423,10 +423,10 @@ namespace WelsaTec.OCR
                 var samples = Math.Max(1, ((bitmap.Width + 3) / 4) * ((bitmap.Height + 3) / 4));
                 // Stretches so that up to 1.5% of pixels clip to black and 1.5% to white. On a page
                 // whose dark pixels are fewer than 1.5%, both percentiles fall on the background,
-                // so low is kept below high: the background stays white, anything darker turns
-                // black, and the division cannot be by zero.
+                // so the stretch never narrows below 64 levels: the background and its faint
+                // noise stay light, the letters turn dark, and the division cannot be by zero.
                 var high = Math.Max(1, Percentile(histogram, samples, 0.985));
-                var low = Math.Min(Percentile(histogram, samples, 0.015), high - 1);
+                var low = Math.Min(Percentile(histogram, samples, 0.015), high - 64);
                 for (var y = 0; y < bitmap.Height; y++)
                 {
                     if ((y & 63) == 0) token.ThrowIfCancellationRequested();

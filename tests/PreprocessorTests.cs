@@ -18,12 +18,14 @@ namespace WelsaTec.OCR.Tests
         [Fact]
         public void AutoEnhanceKeepsSparsePageWhiteAndTextDark()
         {
-            using (var page = TestFiles.Draw(1000, 600, "One short line"))
+            string path = TestFiles.Page(System.IO.Path.Combine(TestFiles.Folder(), "sparse.jpg"), "One short line");
+            using (var page = new Bitmap(path))
             using (var enhanced = OcrPreprocessor.Apply(page, new PreprocessOptions { AutoEnhance = true }, CancellationToken.None))
             {
                 Assert.Equal(Color.White.ToArgb(), enhanced.GetPixel(900, 500).ToArgb());
-                int dark = DarkPixels(enhanced);
-                Assert.InRange(dark, DarkPixels(page), 1000 * 600 / 50);
+                // The letters stay as dark, without the JPEG halo around them growing them into blobs.
+                int drawn = DarkPixels(page);
+                Assert.InRange(DarkPixels(enhanced), drawn, 2 * drawn);
             }
         }
     }

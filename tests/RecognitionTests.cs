@@ -54,10 +54,10 @@ namespace WelsaTec.OCR.Tests
         public void EnhanceFindsTheWordsOfASparsePage()
         {
             string folder = TestFiles.Folder(), output, error;
-            string image = TestFiles.Page(Path.Combine(folder, "sparse.png"), "Invoice number 4711");
+            string image = TestFiles.Page(Path.Combine(folder, "sparse.jpg"), "Invoice number 4711");
             Assert.Equal(0, Run(out output, out error, "--ocr", image, "--output", Path.Combine(folder, "sparse.txt"), "--enhance"));
             string text = File.ReadAllText(Path.Combine(folder, "sparse.txt"));
-            Assert.Contains("sparse.png", text);
+            Assert.Contains("sparse.jpg", text);
             Assert.Contains("Invoice number 4711", text);
         }
 

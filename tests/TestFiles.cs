@@ -37,10 +37,11 @@ namespace WelsaTec.OCR.Tests
             return bitmap;
         }
 
+        /// <summary>A page saved as PNG, or as JPEG, with its faint compression noise, when the path ends in .jpg.</summary>
         internal static string Page(string path, params string[] lines)
         {
             Directory.CreateDirectory(Path.GetDirectoryName(path));
-            using (var bitmap = Draw(1000, 600, lines)) bitmap.Save(path, ImageFormat.Png);
+            using (var bitmap = Draw(1000, 600, lines)) bitmap.Save(path, path.EndsWith(".jpg") ? ImageFormat.Jpeg : ImageFormat.Png);
             return path;
         }
 

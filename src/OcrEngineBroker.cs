@@ -193,7 +193,9 @@ namespace WelsaTec.OCR
         {
             string text = (detail ?? "").ToLowerInvariant();
             // Checks run in order, so an error text naming both a language and a PDF is reported
-            // as a language problem.
+            // as a language problem. The script's page range messages already carry their
+            // OCR-E104 code and are passed on as they stand.
+            if (text.Contains("ocr-e104")) return new ArgumentException(detail.Trim());
             if (text.Contains("not installed") || text.Contains("language")) return new InvalidOperationException("OCR-E103: The requested OCR language is not installed. Install its Windows OCR language pack and retry.");
             if (text.Contains("password") || text.Contains("encrypted")) return new InvalidDataException("OCR-E102: This PDF is password-protected. Remove the password and try again.");
             if (text.Contains("pdf") || text.Contains("aggregateexception") || text.Contains("cannot load") || text.Contains("invalid")) return new InvalidDataException("OCR-E101: The document could not be opened. It may be damaged or use an unsupported PDF feature.");

@@ -92,6 +92,8 @@ namespace WelsaTec.OCR.Tests
             Assert.Contains("Bravo", (string)pages[0]["Text"]);
             Assert.Equal(480.0, Convert.ToDouble(pages[0]["PageWidthPoints"]));
             Assert.Equal(288.0, Convert.ToDouble(pages[0]["PageHeightPoints"]));
+            Assert.Equal(2, Run(out output, out error, "--ocr", pdf, "--output", Path.Combine(folder, "none.txt"), "--pages", "3"));
+            Assert.Contains("OCR-E104", error);
         }
 
         [Fact]

@@ -33,7 +33,8 @@ internal sealed class AppSettings {
         try {
             // Splitting at the first '=' lets values contain '=' themselves. Lines with no '=' or
             // an empty key are skipped. Unknown keys are ignored, and a repeated key keeps its
-            // last value.
+            // last value. A value that does not parse is skipped.
+            bool flag; int number;
             foreach (var line in System.IO.File.ReadAllLines(FilePath)) {
                 int idx = line.IndexOf('=');
                 if (idx < 1) continue;
@@ -42,16 +43,16 @@ internal sealed class AppSettings {
                 else if (key == "OcrLanguage") settings.OcrLanguage = value;
                 else if (key == "LastFolder") settings.LastFolder = value;
                 else if (key == "PageRange") settings.PageRange = value;
-                else if (key == "ShowWordBoxes") bool.TryParse(value, out settings.ShowWordBoxes);
-                else if (key == "AutoEnhance") bool.TryParse(value, out settings.AutoEnhance);
-                else if (key == "Deskew") bool.TryParse(value, out settings.Deskew);
-                else if (key == "CropWhite") bool.TryParse(value, out settings.CropWhite);
-                else if (key == "Grayscale") bool.TryParse(value, out settings.Grayscale);
-                else if (key == "BlackWhite") bool.TryParse(value, out settings.BlackWhite);
-                else if (key == "Denoise") bool.TryParse(value, out settings.Denoise);
-                else if (key == "Perspective") bool.TryParse(value, out settings.Perspective);
-                else if (key == "TargetDpi") int.TryParse(value, out settings.TargetDpi);
-                else if (key == "JpegQuality") int.TryParse(value, out settings.JpegQuality);
+                else if (key == "ShowWordBoxes" && bool.TryParse(value, out flag)) settings.ShowWordBoxes = flag;
+                else if (key == "AutoEnhance" && bool.TryParse(value, out flag)) settings.AutoEnhance = flag;
+                else if (key == "Deskew" && bool.TryParse(value, out flag)) settings.Deskew = flag;
+                else if (key == "CropWhite" && bool.TryParse(value, out flag)) settings.CropWhite = flag;
+                else if (key == "Grayscale" && bool.TryParse(value, out flag)) settings.Grayscale = flag;
+                else if (key == "BlackWhite" && bool.TryParse(value, out flag)) settings.BlackWhite = flag;
+                else if (key == "Denoise" && bool.TryParse(value, out flag)) settings.Denoise = flag;
+                else if (key == "Perspective" && bool.TryParse(value, out flag)) settings.Perspective = flag;
+                else if (key == "TargetDpi" && int.TryParse(value, out number)) settings.TargetDpi = number;
+                else if (key == "JpegQuality" && int.TryParse(value, out number)) settings.JpegQuality = number;
             }
         } catch { }
         return settings;

@@ -52,20 +52,25 @@ namespace WelsaTec.OCR
                     {
                         var selected = new HashSet<int>(PageSelection.Select(pageSelection, frames));
                         var results = new List<OcrResultData>();
+                        Directory.CreateDirectory(cacheFolder);
                         for (int f = 0; f < frames; f++)
                         {
                             // Page numbers are 1-based for selection while frame indices start at
                             // 0.
                             if (!selected.Contains(f + 1)) continue;
-                            token.ThrowIfCancellationRequested();
-                            image.SelectActiveFrame(dimension, f);
-                            // A new GUID in each name keeps concurrent or repeated runs from
-                            // overwriting each other's frame files.
-                            string frame = Path.Combine(cacheFolder, "frame-" + Guid.NewGuid().ToString("N") + "-" + (f + 1) + ".png");
-                            using (Bitmap copy = new Bitmap(image)) copy.Save(frame, ImageFormat.Png);
-                            string enhanced = Prepare(frame, cacheFolder, options, token);
-                            try { foreach (OcrResultData r in RecognizeSingle(enhanced, language, cacheFolder, token)) { r.Page = f + 1; r.SourcePath = inputPath; results.Add(r); } }
+                            try
+                            {
+                                token.ThrowIfCancellationRequested();
+                                image.SelectActiveFrame(dimension, f);
+                                // A new GUID in each name keeps concurrent or repeated runs from
+                                // overwriting each other's frame files.
+                                string frame = Path.Combine(cacheFolder, "frame-" + Guid.NewGuid().ToString("N") + "-" + (f + 1) + ".png");
+                                using (Bitmap copy = new Bitmap(image)) copy.Save(frame, ImageFormat.Png);
+                                string enhanced = Prepare(frame, cacheFolder, options, token);
+                                foreach (OcrResultData r in RecognizeSingle(enhanced, language, cacheFolder, token)) { r.Page = f + 1; r.SourcePath = inputPath; results.Add(r); }
+                            }
                             catch (OcrCancelledException x) { foreach (OcrResultData p in x.PartialResults) { p.Page = f + 1; p.SourcePath = inputPath; results.Add(p); } throw new OcrCancelledException(Stamp(results, options)); }
+                            catch (OperationCanceledException) { throw new OcrCancelledException(Stamp(results, options)); }
                         }
                         return Stamp(results, options);
                     }
@@ -80,10 +85,15 @@ namespace WelsaTec.OCR
                 var enhanced = new List<OcrResultData>();
                 foreach (OcrResultData probeResult in probeResults)
                 {
-                    token.ThrowIfCancellationRequested();
-                    string prepared = Prepare(probeResult.ImagePath, cacheFolder, options, token);
-                    IList<OcrResultData> rendered = RecognizeSingle(prepared, language, cacheFolder, token);
-                    foreach (OcrResultData r in rendered) { r.Page = probeResult.Page; r.SourcePath = inputPath; r.PageWidthPoints = probeResult.PageWidthPoints; r.PageHeightPoints = probeResult.PageHeightPoints; enhanced.Add(r); }
+                    try
+                    {
+                        token.ThrowIfCancellationRequested();
+                        string prepared = Prepare(probeResult.ImagePath, cacheFolder, options, token);
+                        IList<OcrResultData> rendered = RecognizeSingle(prepared, language, cacheFolder, token);
+                        foreach (OcrResultData r in rendered) { r.Page = probeResult.Page; r.SourcePath = inputPath; r.PageWidthPoints = probeResult.PageWidthPoints; r.PageHeightPoints = probeResult.PageHeightPoints; enhanced.Add(r); }
+                    }
+                    catch (OcrCancelledException x) { foreach (OcrResultData p in x.PartialResults) { p.Page = probeResult.Page; p.SourcePath = inputPath; p.PageWidthPoints = probeResult.PageWidthPoints; p.PageHeightPoints = probeResult.PageHeightPoints; enhanced.Add(p); } throw new OcrCancelledException(Stamp(enhanced, options)); }
+                    catch (OperationCanceledException) { throw new OcrCancelledException(Stamp(enhanced, options)); }
                 }
                 return Stamp(enhanced, options);
             }
@@ -146,7 +156,8 @@ namespace WelsaTec.OCR
                 Run("-InputPath " + Q(inputPath) + " -OutputJson " + Q(output) + " -CacheFolder " + Q(cacheFolder) + " -Language " + Q(language) + " -Pages " + Q(pageSelection ?? "all"), token);
                 return ReadResults(output);
             }
-            catch (OperationCanceledException) { throw new OcrCancelledException(ReadResults(output)); }
+            // A JSON file cut short by the kill does not parse, and then no page is kept.
+            catch (OperationCanceledException) { IList<OcrResultData> partial = null; try { partial = ReadResults(output); } catch { } throw new OcrCancelledException(partial); }
             finally { try { File.Delete(output); } catch { } }
         }
         private IList<OcrResultData> ReadResults(string output)
@@ -170,6 +181,10 @@ namespace WelsaTec.OCR
             };
             using (Process process = Process.Start(startInfo))
             {
+                // Output streams are read while the child runs, so output larger than the pipe
+                // buffer cannot block it.
+                var stdoutRead = process.StandardOutput.ReadToEndAsync();
+                var stderrRead = process.StandardError.ReadToEndAsync();
                 // Polls every 100 ms so cancellation can kill the child process instead of waiting
                 // for it to end.
                 while (!process.WaitForExit(100))
@@ -180,10 +195,8 @@ namespace WelsaTec.OCR
                         token.ThrowIfCancellationRequested();
                     }
                 }
-                // Output streams are read only after exit, so very large output could block the
-                // child until it is read.
-                string stdout = process.StandardOutput.ReadToEnd();
-                string stderr = process.StandardError.ReadToEnd();
+                string stdout = stdoutRead.Result;
+                string stderr = stderrRead.Result;
                 if (process.ExitCode != 0) throw FriendlyFailure(stderr);
                 return stdout;
             }

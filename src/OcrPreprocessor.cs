@@ -97,7 +97,7 @@ namespace WelsaTec.OCR
                 PointF tl, tr, br, bl;
                 if (!TryFindDocumentCorners(pixels, stride, owned.Width, owned.Height, token,
                                             out tl, out tr, out br, out bl))
-                    return new Bitmap(owned);
+                    return Clone24(owned);
 
                 // Output size is the longer of each pair of opposite edges, with at least 8 pixels
                 // per side. For example, a top edge of 1000 and a bottom edge of 1040 give a width
@@ -537,7 +537,7 @@ namespace WelsaTec.OCR
                         if (y > bottom) bottom = y;
                     }
                 // An entirely white page is returned uncropped.
-                if (right < left || bottom < top) return new Bitmap(input);
+                if (right < left || bottom < top) return Clone24(input);
                 left = Math.Max(0, left - 12);
                 top = Math.Max(0, top - 12);
                 right = Math.Min(input.Width - 1, right + 12);
@@ -545,7 +545,7 @@ namespace WelsaTec.OCR
                 // A 12-pixel margin is kept. If the content box is narrower or shorter than 1/8 of
                 // the image, the page is left uncropped so a stray mark cannot shrink it to a tiny
                 // piece.
-                if (right - left < input.Width / 8 || bottom - top < input.Height / 8) return new Bitmap(input);
+                if (right - left < input.Width / 8 || bottom - top < input.Height / 8) return Clone24(input);
                 return input.Clone(new Rectangle(left, top, right - left + 1, bottom - top + 1), PixelFormat.Format24bppRgb);
             }
         }
@@ -558,6 +558,8 @@ namespace WelsaTec.OCR
             var width = (int)Math.Ceiling(source.Width * Math.Cos(radians) + source.Height * Math.Sin(radians));
             var height = (int)Math.Ceiling(source.Width * Math.Sin(radians) + source.Height * Math.Cos(radians));
             var output = new Bitmap(width, height, PixelFormat.Format24bppRgb);
+            // The canvas takes the source's DPI, so the page keeps it and is drawn at its own size.
+            output.SetResolution(SafeDpi(source.HorizontalResolution), SafeDpi(source.VerticalResolution));
             using (var g = Graphics.FromImage(output))
             {
                 g.Clear(Color.White);

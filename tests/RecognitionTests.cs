@@ -3,6 +3,7 @@ using System.Diagnostics;
 using System.IO;
 using System.IO.Packaging;
 using System.Linq;
+using System.Threading;
 using System.Web.Script.Serialization;
 using Xunit;
 
@@ -94,6 +95,31 @@ namespace WelsaTec.OCR.Tests
             Assert.Equal(288.0, Convert.ToDouble(pages[0]["PageHeightPoints"]));
             Assert.Equal(2, Run(out output, out error, "--ocr", pdf, "--output", Path.Combine(folder, "none.txt"), "--pages", "3"));
             Assert.Contains("OCR-E104", error);
+        }
+
+        // The window's Recognize and Cancel, on the broker with its session cache
+        [Fact]
+        public void CancelKeepsThePagesAlreadyRecognized()
+        {
+            string folder = TestFiles.Folder();
+            var broker = new OcrEngineBroker();
+            string tiff = TestFiles.Tiff(Path.Combine(folder, "scan.tif"), "Alpha page", "Bravo page");
+            Assert.Equal(new[] { 1, 2 }, broker.Recognize(tiff, "en-US", Path.Combine(folder, "new"), CancellationToken.None).Select(p => p.Page));
+            using (var cancelled = new CancellationTokenSource())
+            {
+                cancelled.Cancel();
+                Assert.Empty(Assert.Throws<OcrCancelledException>(() => broker.Recognize(tiff, "en-US", folder, cancelled.Token)).PartialResults);
+            }
+            string pdf = TestFiles.Pdf(Path.Combine(folder, "scan.pdf"), "Alpha page", "Bravo page");
+            var source = new CancellationTokenSource();
+            // Cancels once the second page's cleaned image is written, while that page is recognized.
+            System.Threading.Tasks.Task.Run(() => { while (!source.IsCancellationRequested) { if (Directory.GetFiles(folder, "enhanced-*").Length > 1) source.Cancel(); Thread.Sleep(10); } });
+            try
+            {
+                var partial = Assert.Throws<OcrCancelledException>(() => broker.Recognize(pdf, "en-US", folder, source.Token, new PreprocessOptions { Grayscale = true })).PartialResults;
+                Assert.Contains(partial, p => p.Page == 1 && p.Text.Contains("Alpha") && p.SourcePath == pdf);
+            }
+            finally { source.Cancel(); }
         }
 
         [Fact]

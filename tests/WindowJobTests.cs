@@ -208,6 +208,9 @@ namespace WelsaTec.OCR.Tests
                 Assert.Equal(3, OcrPreprocessor.EstimateSkew(turned, CancellationToken.None), 1);
                 using (var straight = OcrPreprocessor.Apply(turned, new PreprocessOptions { Deskew = true }, CancellationToken.None))
                     Assert.Equal(0, OcrPreprocessor.EstimateSkew(straight, CancellationToken.None), 1);
+                turned.SetResolution(600, 600);
+                using (var halved = OcrPreprocessor.Apply(turned, new PreprocessOptions { Deskew = true, TargetDpi = 300 }, CancellationToken.None))
+                    Assert.Equal(new Size(516, 326), halved.Size);
             }
         }
 
@@ -227,6 +230,14 @@ namespace WelsaTec.OCR.Tests
                     Assert.Equal(new Size(500, 300), resampled.Size);
                     Assert.Equal(300, resampled.HorizontalResolution);
                 }
+                // A page left as it is, with no document region and nothing to crop, keeps its DPI.
+                foreach (var options in new[] { new PreprocessOptions { Perspective = true, TargetDpi = 300 }, new PreprocessOptions { CropWhite = true, TargetDpi = 300 } })
+                    using (var blank = TestFiles.Draw(1000, 600))
+                    {
+                        blank.SetResolution(600, 600);
+                        using (var resampled = OcrPreprocessor.Apply(blank, options, CancellationToken.None))
+                            Assert.Equal(new Size(500, 300), resampled.Size);
+                    }
                 using (var bw = OcrPreprocessor.Apply(page, new PreprocessOptions { BlackWhite = true }, CancellationToken.None))
                 {
                     var colours = new HashSet<int>();

@@ -12,8 +12,8 @@ namespace WelsaTec.OCR
     {
         public static IList<LayoutBlock> Analyze(OcrPage page)
         {
-            // Null and blank words are dropped here, so no later step has to check word text
-            // again.
+            // Null and blank words are dropped here, and where edited regions read page.Words
+            // again, so no later step has to check word text.
             List<OcrWord> words = (page.Words ?? new List<OcrWord>()).Where(w => w != null && !string.IsNullOrWhiteSpace(w.Text)).ToList();
             List<LayoutLine> allLines = BuildLines(words, true);
             // Once any region is user-edited, the user's regions replace the automatic layout
@@ -64,11 +64,12 @@ namespace WelsaTec.OCR
             {
                 block.ReadingOrder = ++order;
                 // The order of these tests decides the type. A table or heading lying in the top
-                // 8% or bottom 8% of the page is labelled Header or Footer.
+                // 8% or bottom 8% of the page is labelled Header or Footer; elsewhere the rows
+                // that DetectTable found stay a Table.
                 block.Type =
                     block.Y < pageHeight * 0.08 ? "Header" :
                     block.Y + block.Height > pageHeight * 0.92 ? "Footer" :
-                    LooksLikeTable(block, typical) ? "Table" :
+                    block.Type == "Table" || LooksLikeTable(block, typical) ? "Table" :
                     block.Lines.Count == 1 && block.Lines[0].Height > typical * 1.45 ? "Heading" :
                     "Text";
             }
@@ -108,7 +109,7 @@ namespace WelsaTec.OCR
                 // A word belongs to a region when its centre point lies inside it, edges included.
                 // Overlapping regions can therefore both select the same word.
                 List<OcrWord> selected = (page.Words ?? new List<OcrWord>()).Where(word =>
-                    word != null && word.X + word.Width / 2.0 >= region.X && word.X + word.Width / 2.0 <= region.X + region.Width &&
+                    word != null && !string.IsNullOrWhiteSpace(word.Text) && word.X + word.Width / 2.0 >= region.X && word.X + word.Width / 2.0 <= region.X + region.Width &&
                     word.Y + word.Height / 2.0 >= region.Y && word.Y + word.Height / 2.0 <= region.Y + region.Height).ToList();
                 if (string.Equals(block.Type, "Table", StringComparison.OrdinalIgnoreCase))
                 {
@@ -138,7 +139,7 @@ namespace WelsaTec.OCR
             }
             // Each leftover line goes to the block whose centre is nearest by horizontal plus
             // vertical distance. When no block exists, the line is discarded.
-            foreach (LayoutLine orphan in BuildLines((page.Words ?? new List<OcrWord>()).Where(word => word != null && !assigned.Contains(word)).ToList(), true))
+            foreach (LayoutLine orphan in BuildLines((page.Words ?? new List<OcrWord>()).Where(word => word != null && !string.IsNullOrWhiteSpace(word.Text) && !assigned.Contains(word)).ToList(), true))
             {
                 LayoutBlock owner = blocks.OrderBy(b => Math.Abs((b.X + b.Width / 2.0) - (orphan.X + orphan.Width / 2.0)) + Math.Abs((b.Y + b.Height / 2.0) - (orphan.Y + orphan.Height / 2.0))).FirstOrDefault();
                 if (owner != null)

@@ -32,7 +32,7 @@ namespace WelsaTec.OCR
             string kids = string.Join(" ", Enumerable.Range(0, pages.Count).Select(i => (8 + i * 3) + " 0 R"));
             Obj(stream, offsets, 2, "<< /Type /Pages /Count " + pages.Count + " /Kids [ " + kids + " ] >>");
             Obj(stream, offsets, 3, "<< /Type /Font /Subtype /Type0 /BaseFont /NotoSans-Regular /Encoding /Identity-H /DescendantFonts [4 0 R] /ToUnicode 5 0 R >>");
-            Obj(stream, offsets, 4, "<< /Type /Font /Subtype /CIDFontType2 /BaseFont /NotoSans-Regular /CIDSystemInfo << /Registry (Adobe) /Ordering (Identity) /Supplement 0 >> /FontDescriptor 6 0 R /CIDToGIDMap /Identity /DW 1000 >>");
+            Obj(stream, offsets, 4, "<< /Type /Font /Subtype /CIDFontType2 /BaseFont /NotoSans-Regular /CIDSystemInfo << /Registry (Adobe) /Ordering (Identity) /Supplement 0 >> /FontDescriptor 6 0 R /CIDToGIDMap /Identity /DW 1000 /W " + TaggedPdfWriter.BuildWidths(font, pages.SelectMany(p => ExportWords(p)).SelectMany(w => (w.Text ?? "") + " ")) + " >>");
             byte[] cmap = Encoding.ASCII.GetBytes("/CIDInit /ProcSet findresource begin\n12 dict begin\nbegincmap\n/CIDSystemInfo << /Registry (Adobe) /Ordering (UCS) /Supplement 0 >> def\n/CMapName /Adobe-Identity-UCS def\n/CMapType 2 def\n1 begincodespacerange\n<0000> <FFFF>\nendcodespacerange\n1 beginbfrange\n<0000> <FFFF> <0000>\nendbfrange\nendcmap\nCMapName currentdict /CMap defineresource pop\nend\nend\n");
             StreamObj(stream, offsets, 5, "<< /Length " + cmap.Length + " >>", cmap);
             Obj(stream, offsets, 6, "<< /Type /FontDescriptor /FontName /NotoSans-Regular /Flags 32 /FontBBox [-621 -389 2800 1067] /ItalicAngle 0 /Ascent 1069 /Descent -293 /CapHeight 714 /StemV 80 /FontFile2 7 0 R >>");
@@ -73,6 +73,8 @@ namespace WelsaTec.OCR
         {
             using (Bitmap rgb = new Bitmap(source.Width, source.Height, PixelFormat.Format24bppRgb))
             {
+                // The canvas takes the source's DPI, so the image is drawn one to one and fills it.
+                rgb.SetResolution(source.HorizontalResolution, source.VerticalResolution);
                 using (Graphics g = Graphics.FromImage(rgb)) g.DrawImageUnscaled(source, 0, 0);
                 Rectangle area = new Rectangle(0, 0, rgb.Width, rgb.Height);
                 BitmapData data = rgb.LockBits(area, ImageLockMode.ReadOnly, PixelFormat.Format24bppRgb);

@@ -136,7 +136,7 @@ namespace WelsaTec.OCR
             b.Objects[toUnicodeId].Body = "<< /Length " + toUnicode.Length + " >>";
             b.Objects[toUnicodeId].Stream = toUnicode;
             b.Objects[font].Body = "<< /Type /Font /Subtype /Type0 /BaseFont /NotoSans-Regular /Encoding /Identity-H /DescendantFonts [" + descendant + " 0 R] /ToUnicode " + toUnicodeId + " 0 R >>";
-            b.Objects[descendant].Body = "<< /Type /Font /Subtype /CIDFontType2 /BaseFont /NotoSans-Regular /CIDSystemInfo << /Registry (Adobe) /Ordering (Identity) /Supplement 0 >> /FontDescriptor " + descriptor + " 0 R /CIDToGIDMap " + cidMap + " 0 R /DW 1000 >>";
+            b.Objects[descendant].Body = "<< /Type /Font /Subtype /CIDFontType2 /BaseFont /NotoSans-Regular /CIDSystemInfo << /Registry (Adobe) /Ordering (Identity) /Supplement 0 >> /FontDescriptor " + descriptor + " 0 R /CIDToGIDMap " + cidMap + " 0 R /DW 1000 /W " + BuildWidths(fontBytes, text) + " >>";
             b.Set(descriptor, "<< /Type /FontDescriptor /FontName /NotoSans-Regular /Flags 32 /FontBBox [-621 -389 2800 1067] /ItalicAngle 0 /Ascent 1069 /Descent -293 /CapHeight 714 /StemV 80 /FontFile2 " + fontFile + " 0 R >>");
             b.Objects[fontFile].Body = "<< /Length " + fontBytes.Length + " /Length1 " + fontBytes.Length + " >>";
             b.Objects[fontFile].Stream = fontBytes;
@@ -193,7 +193,8 @@ namespace WelsaTec.OCR
 
         private static byte[] LosslessRgb(Bitmap source)
         {
-            using (var clean = new Bitmap(source.Width, source.Height, PixelFormat.Format24bppRgb)) { using (var graphics = Graphics.FromImage(clean)) graphics.DrawImageUnscaled(source, 0, 0);
+            // The canvas takes the source's DPI, so the image is drawn one to one and fills it.
+            using (var clean = new Bitmap(source.Width, source.Height, PixelFormat.Format24bppRgb)) { clean.SetResolution(source.HorizontalResolution, source.VerticalResolution); using (var graphics = Graphics.FromImage(clean)) graphics.DrawImageUnscaled(source, 0, 0);
             var r = new Rectangle(0, 0, clean.Width, clean.Height); var data = clean.LockBits(r, ImageLockMode.ReadOnly, PixelFormat.Format24bppRgb);
             try { byte[] row = new byte[Math.Abs(data.Stride)]; byte[] rgb = new byte[clean.Width * 3]; using (var ms = new MemoryStream()) { ms.WriteByte(0x78); ms.WriteByte(0x9C); uint a = 1, c = 0; using (var deflate = new System.IO.Compression.DeflateStream(ms, System.IO.Compression.CompressionMode.Compress, true)) { for (int y = 0; y < clean.Height; y++) { System.Runtime.InteropServices.Marshal.Copy(IntPtr.Add(data.Scan0, y * data.Stride), row, 0, row.Length); for (int x = 0; x < clean.Width; x++) { rgb[x * 3] = row[x * 3 + 2]; rgb[x * 3 + 1] = row[x * 3 + 1]; rgb[x * 3 + 2] = row[x * 3]; } for (int i = 0; i < rgb.Length; i++) { a = (a + rgb[i]) % 65521; c = (c + a) % 65521; } deflate.Write(rgb, 0, rgb.Length); } } uint adler = (c << 16) | a; ms.WriteByte((byte)(adler >> 24)); ms.WriteByte((byte)(adler >> 16)); ms.WriteByte((byte)(adler >> 8)); ms.WriteByte((byte)adler); return ms.ToArray(); } }
             finally { clean.UnlockBits(data); } }
@@ -227,6 +228,20 @@ namespace WelsaTec.OCR
                 map[c * 2] = (byte)(glyph >> 8); map[c * 2 + 1] = (byte)glyph;
             }
             return map;
+        }
+
+        /// <summary>
+        /// The /W array: each character's glyph advance in the font, in thousandths of an em.
+        /// Glyphs past the last long metric take its advance.
+        /// </summary>
+        internal static string BuildWidths(byte[] font, IEnumerable<char> characters)
+        {
+            int table = FindUnicodeCmap(font, TableOffset(font, "cmap")), hmtx = TableOffset(font, "hmtx");
+            int unitsPerEm = U16(font, TableOffset(font, "head") + 18), metrics = U16(font, TableOffset(font, "hhea") + 34);
+            var sb = new System.Text.StringBuilder("[");
+            foreach (char c in characters.Distinct().OrderBy(x => x))
+                sb.Append((int)c).Append(" [").Append(U16(font, hmtx + Math.Min((int)Glyph(font, table, c), metrics - 1) * 4) * 1000 / unitsPerEm).Append("] ");
+            return sb.Append(']').ToString();
         }
 
         private static int TableOffset(byte[] data, string name)

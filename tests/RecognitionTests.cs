@@ -14,9 +14,9 @@ namespace WelsaTec.OCR.Tests
     {
         static int Run(out string output, out string error, params string[] args) { return CommandLineTests.Run(out output, out error, args); }
 
-        static string PdfText(string path)
+        static string PdfText(string path, string mode = "-raw")
         {
-            var psi = new ProcessStartInfo("pdftotext", "-raw \"" + path + "\" -") { UseShellExecute = false, RedirectStandardOutput = true };
+            var psi = new ProcessStartInfo("pdftotext", mode + " \"" + path + "\" -") { UseShellExecute = false, RedirectStandardOutput = true };
             using (var process = Process.Start(psi)) { string text = process.StandardOutput.ReadToEnd(); process.WaitForExit(); return text; }
         }
 
@@ -48,6 +48,11 @@ namespace WelsaTec.OCR.Tests
                     format == "XLSX" ? PartText(target, "/xl/worksheets/sheet1.xml") :
                     format.EndsWith("PDF") || format.StartsWith("PDF") ? PdfText(target) : File.ReadAllText(target);
                 Assert.True(text.Contains("Quarterly") && text.Contains("warehouse"), format + ": " + text);
+                if (!format.Contains("PDF")) continue;
+                // The invisible words take their glyphs' widths, so each ends before the next begins.
+                string boxes = PdfText(target, "-bbox");
+                Func<string, string, double> edge = (word, side) => double.Parse(System.Text.RegularExpressions.Regex.Match(boxes, side + "=\"([0-9.]+)\"[^>]*>" + word + "<").Groups[1].Value, System.Globalization.CultureInfo.InvariantCulture);
+                Assert.True(edge("Quarterly", "xMax") < edge("report", "xMin"), format + ": " + boxes);
             }
         }
 

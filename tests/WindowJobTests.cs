@@ -104,9 +104,10 @@ namespace WelsaTec.OCR.Tests
         public void AutomaticLayoutFindsHeaderHeadingTextAndTable()
         {
             var words = new List<OcrWord> { W("Company", 100, 20, 120, 20, 1), W("Overview", 100, 200, 200, 40, 2), W("Plain", 100, 400, 60, 20, 3), W("text", 170, 400, 50, 20, 3) };
+            // The middle row's columns drift by more than a line height.
             for (int row = 0; row < 3; row++)
                 foreach (int column in new[] { 100, 400, 700 })
-                    words.Add(W("R" + row + "C" + column, column, 550 + row * 50, 80, 20, 4 + row));
+                    words.Add(W("R" + row + "C" + column, column + (row == 1 ? 25 : 0), 550 + row * 50, 80, 20, 4 + row));
             var blocks = LayoutAnalyzer.Analyze(new OcrPage { PixelWidth = 1000, PixelHeight = 1000, Words = words });
             Assert.Equal(new[] { "Header", "Heading", "Text", "Table" }, blocks.Select(b => b.Type));
             Assert.Equal(new[] { 1, 2, 3, 4 }, blocks.Select(b => b.ReadingOrder));

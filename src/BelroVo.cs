@@ -124,11 +124,15 @@ namespace WelsaTec.OCR
                 {
                     int found = text.IndexOf(query, index, comparison);
                     if (found < 0) break;
-                    if (!wholeWord || (Boundary(text, found - 1) && Boundary(text, found + query.Length)))
-                        hits.Add(new SearchHit { Page = page, Start = found, Length = query.Length });
-                    // The query is never empty here, so this always moves forward by at least one
+                    // The match can be longer or shorter than the query, as with a soft hyphen or
+                    // a decomposed accent, so its length is the shortest text that compares equal.
+                    int length = 1;
+                    while (length < text.Length - found && string.Compare(text.Substring(found, length), query, comparison) != 0) length++;
+                    if (!wholeWord || (Boundary(text, found - 1) && Boundary(text, found + length)))
+                        hits.Add(new SearchHit { Page = page, Start = found, Length = length });
+                    // The length is at least one, so this always moves forward by at least one
                     // character and the loop ends.
-                    index = found + Math.Max(1, query.Length);
+                    index = found + Math.Max(1, length);
                 }
             }
             return hits;

@@ -83,6 +83,9 @@ namespace WelsaTec.OCR
         }
         private void Move(int delta)
         {
+            // A cell still being edited is committed first; the grid cannot refresh its items during
+            // an edit.
+            grid.CommitEdit(DataGridEditingUnit.Cell, true); grid.CommitEdit(DataGridEditingUnit.Row, true);
             // j is the target index; delta of -1 moves the selected row up one place.
             int i = grid.SelectedIndex, j = i + delta;
             // Does nothing with no selection or when the row is already at the top or bottom.
@@ -100,17 +103,18 @@ namespace WelsaTec.OCR
         }
         private void Remove(object sender, RoutedEventArgs e)
         {
-            // Renumbering closes the gap, so removing row 2 of 4 leaves orders 1, 2, 3.
+            // Renumbering closes the gap, so removing row 2 of 4 leaves orders 1, 2, 3. A cell still
+            // being edited is committed first, as in Move.
+            grid.CommitEdit(DataGridEditingUnit.Cell, true); grid.CommitEdit(DataGridEditingUnit.Row, true);
             int i = grid.SelectedIndex; if (i < 0) return; rows.RemoveAt(i); Renumber();
         }
         private void Detect(object sender, RoutedEventArgs e)
         {
-            // Clearing page.Regions makes CreateEditableRegions detect afresh instead of returning
-            // the saved regions; this changes the page itself even if the dialog is later
-            // cancelled.
+            // Detecting on a copy of the page without regions makes CreateEditableRegions detect
+            // afresh instead of returning the saved regions, and leaves the page itself unchanged
+            // if the dialog is later cancelled.
             rows.Clear();
-            page.Regions = new List<OcrRegion>();
-            foreach (var r in LayoutAnalyzer.CreateEditableRegions(page)) rows.Add(r);
+            foreach (var r in LayoutAnalyzer.CreateEditableRegions(new OcrPage { Words = page.Words, PixelWidth = page.PixelWidth, PixelHeight = page.PixelHeight })) rows.Add(r);
         }
         private void Save(object sender, RoutedEventArgs e)
         {

@@ -36,6 +36,7 @@ namespace WelsaTec.OCR
             {
                 page = value;
                 image = null;
+                imageScale = 0;
                 // Changing the page clears the selection, because a word from the old page cannot
                 // match.
                 SelectedWord = null;
@@ -106,8 +107,8 @@ namespace WelsaTec.OCR
         {
             base.OnMouseLeftButtonDown(e);
             Focus();
-            // imageScale is zero until the first render with an image, so clicks before then are
-            // ignored.
+            // imageScale is zero until the first render with an image of this page, so clicks before
+            // then are ignored.
             if (page == null || imageScale <= 0) return;
             var p = e.GetPosition(this);
             var px = (p.X - imageX) / imageScale;

@@ -354,7 +354,7 @@ dynamic manager=Activator.CreateInstance(WiaManager);
 if((int)manager.DeviceInfos.Count==0) throw new InvalidOperationException("WIA-E003: "+L.T("wia_no_device"));
 dynamic dialog=Activator.CreateInstance(CommonDialog);
 // Scanner device, colour intent, maximum quality, JPEG format; the device selection and scanner dialogs are shown.
-dynamic result=dialog.ShowAcquireImage(1,1,131072,"{B96B3CAF-0728-11D3-9D7B-0000F81EF32E}",true,true,false);
+dynamic result=dialog.ShowAcquireImage(1,1,131072,"{B96B3CAE-0728-11D3-9D7B-0000F81EF32E}",true,true,false);
 if(result==null){status.Text=L.T("wia_cancelled");return;}
 // Scans are written into the session cache, so ClearSessionFiles and the closing cleanup remove
 // them.
@@ -459,9 +459,12 @@ var options=CurrentOptions();var pageSelection=String.IsNullOrWhiteSpace(pageRan
 SaveProcessingSettings(options,pageSelection);
 // The token is read inside the lambda. A later click replaces the cancellation field, and the
 // running task then observes the new source, whose token has not been cancelled.
-var list=await Task.Run(()=>engine.Recognize(input,language.tag,cacheFolder,cancellation.Token,options,pageSelection));ReplaceInputPages(input,original,index,list,false);
-}catch(OcrCancelledException ex){ReplaceInputPages(input,original,index,ex.PartialResults,true);foreach(var p in pages.Where(p=>p.Status==L.T("waiting")||p.Status==L.T("recognizing")))p.Status=L.T("cancel");status.Text=L.T("cancel");return;}
-catch(Exception ex){foreach(var p in pages.Where(p=>p.InputPath.Equals(input,StringComparison.OrdinalIgnoreCase)))p.Status=L.T("failed")+": "+ex.Message;status.Text=L.T("failed")+": "+System.IO.Path.GetFileName(original);}
+var list=await Task.Run(()=>engine.Recognize(input,language.tag,cacheFolder,cancellation.Token,options,pageSelection));
+// Clear and Open project replace the page list while the engine runs; what it returns then belongs
+// to no page and is dropped.
+if(!pages.Contains(firstPage))return;ReplaceInputPages(input,original,index,list,false);
+}catch(OcrCancelledException ex){if(!pages.Contains(firstPage))return;ReplaceInputPages(input,original,index,ex.PartialResults,true);foreach(var p in pages.Where(p=>p.Status==L.T("waiting")||p.Status==L.T("recognizing")))p.Status=L.T("cancel");status.Text=L.T("cancel");return;}
+catch(Exception ex){if(!pages.Contains(firstPage))return;foreach(var p in pages.Where(p=>p.InputPath.Equals(input,StringComparison.OrdinalIgnoreCase)))p.Status=L.T("failed")+": "+ex.Message;status.Text=L.T("failed")+": "+System.IO.Path.GetFileName(original);}
 }
 status.Text=L.T("done")+" — "+pages.Sum(p=>p.Words.Count)+" "+L.T("words");
 }catch(OperationCanceledException){foreach(var p in pages.Where(p=>p.Status==L.T("waiting")||p.Status==L.T("recognizing")))p.Status=L.T("cancel");status.Text=L.T("cancel");}
@@ -719,7 +722,7 @@ void Dropped(object s,DragEventArgs e){if(e.Data.GetDataPresent(DataFormats.File
 void WindowKeys(object s,System.Windows.Input.KeyEventArgs e){
 // Modifiers must equal Control exactly, so Ctrl+Shift+O and similar combinations fall through.
 bool control=System.Windows.Input.Keyboard.Modifiers==System.Windows.Input.ModifierKeys.Control;if(control&&e.Key==System.Windows.Input.Key.O){AddClicked(this,new RoutedEventArgs());e.Handled=true;}
-else if(control&&e.Key==System.Windows.Input.Key.R){RecognizeClicked(this,new RoutedEventArgs());e.Handled=true;}
+else if(control&&e.Key==System.Windows.Input.Key.R){if(recognizeButton.IsEnabled)RecognizeClicked(this,new RoutedEventArgs());e.Handled=true;}
 else if(control&&e.Key==System.Windows.Input.Key.S){ExportClicked(this,new RoutedEventArgs());e.Handled=true;}
 else if(control&&e.Key==System.Windows.Input.Key.F){findBox.Focus();findBox.SelectAll();e.Handled=true;}
 else if(control&&e.Key==System.Windows.Input.Key.Z&&documentUndo.Count>0){UndoDocument(this,new RoutedEventArgs());e.Handled=true;}

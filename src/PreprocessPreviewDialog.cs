@@ -47,7 +47,7 @@ namespace WelsaTec.OCR
             root.RowDefinitions.Add(new RowDefinition());
             root.RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto });
             Content = root;
-            TextBlock summary = new TextBlock { Text = BuildSummary(beforeWidth, beforeHeight, beforeDpi, afterWidth, afterHeight, afterDpi, options.JpegQuality, estimate), TextWrapping = TextWrapping.Wrap, Margin = new Thickness(0, 0, 0, 12) };
+            TextBlock summary = new TextBlock { Text = BuildSummary(beforeWidth, beforeHeight, beforeDpi, afterWidth, afterHeight, afterDpi, Math.Max(60, Math.Min(100, options.JpegQuality)), estimate), TextWrapping = TextWrapping.Wrap, Margin = new Thickness(0, 0, 0, 12) };
             root.Children.Add(summary);
             Grid compare = new Grid();
             compare.ColumnDefinitions.Add(new ColumnDefinition());
@@ -97,8 +97,8 @@ namespace WelsaTec.OCR
                 System.Drawing.Imaging.ImageCodecInfo codec = System.Drawing.Imaging.ImageCodecInfo.GetImageEncoders().First(x => x.FormatID == System.Drawing.Imaging.ImageFormat.Jpeg.Guid);
                 using (System.Drawing.Imaging.EncoderParameters p = new System.Drawing.Imaging.EncoderParameters(1))
                 {
-                    // Quality is clamped to 60..100 for the estimate, so the summary may show a
-                    // quality other than the one used.
+                    // Quality is clamped to 60..100 for the estimate, and the summary shows the
+                    // clamped value.
                     p.Param[0] = new System.Drawing.Imaging.EncoderParameter(System.Drawing.Imaging.Encoder.Quality, (long)Math.Max(60, Math.Min(100, quality)));
                     bitmap.Save(s, codec, p);
                 }

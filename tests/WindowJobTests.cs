@@ -42,6 +42,10 @@ namespace WelsaTec.OCR.Tests
             Assert.Equal("blue", second.Text);
             Assert.Equal("green", third.Text);
             Assert.Equal("red", outside.Text);
+
+            var accented = new OcrPage { Text = "cafe\u0301 au lait" };
+            Assert.Equal(1, DocumentSearch.Replace(new[] { accented }, "caf\u00e9", "tea", false, true));
+            Assert.Equal("tea au lait", accented.Text);
         }
 
         // EditorChanged, then Export to searchable PDF

@@ -65,7 +65,9 @@ namespace WelsaTec.OCR
                                 // A new GUID in each name keeps concurrent or repeated runs from
                                 // overwriting each other's frame files.
                                 string frame = Path.Combine(cacheFolder, "frame-" + Guid.NewGuid().ToString("N") + "-" + (f + 1) + ".png");
-                                using (Bitmap copy = new Bitmap(image)) copy.Save(frame, ImageFormat.Png);
+                                // The copy takes the frame's DPI, which TargetDpi resampling reads; a DPI
+                                // that SetResolution refuses is left out, as Clone24 does.
+                                using (Bitmap copy = new Bitmap(image)) { try { copy.SetResolution(image.HorizontalResolution, image.VerticalResolution); } catch { } copy.Save(frame, ImageFormat.Png); }
                                 string enhanced = Prepare(frame, cacheFolder, options, token);
                                 foreach (OcrResultData r in RecognizeSingle(enhanced, language, cacheFolder, token)) { r.Page = f + 1; r.SourcePath = inputPath; results.Add(r); }
                             }

@@ -60,13 +60,12 @@ namespace WelsaTec.OCR
                     StreamObj(stream, offsets, im, "<< /Type /XObject /Subtype /Image /Width " + bitmap.Width + " /Height " + bitmap.Height + " /ColorSpace /DeviceRGB /BitsPerComponent 8 /Filter /FlateDecode /Length " + imageData.Length + " >>", imageData);
                 }
             }
-            int creationDate = count;
             string creationDateText = DateTime.UtcNow.ToString("yyyyMMddHHmmss'Z'", CultureInfo.InvariantCulture);
-            Obj(stream, offsets, creationDate, "<< /Title (OCR document) /Creator (WelsaTec OCR) /Producer (WelsaTec OCR) /CreationDate (D:" + creationDateText + ") >>");
+            Obj(stream, offsets, info, "<< /Title (OCR document) /Creator (WelsaTec OCR) /Producer (WelsaTec OCR) /CreationDate (D:" + creationDateText + ") >>");
             long xref = stream.Position;
             A(stream, "xref\n0 " + (count + 1) + "\n0000000000 65535 f \n");
             for (int i = 1; i <= count; i++) A(stream, offsets[i].ToString("0000000000", CultureInfo.InvariantCulture) + " 00000 n \n");
-            A(stream, "trailer\n<< /Size " + (count + 1) + " /Root 1 0 R /Info " + creationDate + " 0 R >>\nstartxref\n" + xref + "\n%%EOF\n");
+            A(stream, "trailer\n<< /Size " + (count + 1) + " /Root 1 0 R /Info " + info + " 0 R >>\nstartxref\n" + xref + "\n%%EOF\n");
         }
 
         static byte[] LosslessRgb(Bitmap source)

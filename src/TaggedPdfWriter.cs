@@ -59,7 +59,7 @@ namespace WelsaTec.OCR
             int[] pageIds = new int[pages.Count], contentIds = new int[pages.Count], imageIds = new int[pages.Count];
             for (int i = 0; i < pages.Count; i++) { pageIds[i] = b.Reserve(); contentIds[i] = b.Reserve(); imageIds[i] = b.Reserve(); }
             int info = b.Reserve(), xmp = b.Reserve(), icc = b.Reserve(), outputIntent = b.Reserve();
-            int root = b.Reserve(), parentTree = b.Reserve(), sect = b.Reserve();
+            int root = b.Reserve(), parentTree = b.Reserve(), document = b.Reserve();
             string baseDir = AppDomain.CurrentDomain.BaseDirectory;
             string fontPath = Path.Combine(baseDir, "assets", "fonts", "NotoSans-Regular.ttf");
             string profilePath = Path.Combine(baseDir, "assets", "color", "sRGB.icc");
@@ -68,7 +68,7 @@ namespace WelsaTec.OCR
             byte[] iccBytes = File.ReadAllBytes(profilePath);
             string created = DateTime.UtcNow.ToString("yyyy-MM-dd'T'HH:mm:ss'Z'", System.Globalization.CultureInfo.InvariantCulture);
             string pdfDate = DateTime.UtcNow.ToString("yyyyMMddHHmmss'Z'", System.Globalization.CultureInfo.InvariantCulture);
-            var allLines = new List<int>();
+            var pageParts = new List<int>();
             var parentStreams = new List<List<int>>();
             for (int i = 0; i < pages.Count; i++)
             {
@@ -84,12 +84,12 @@ namespace WelsaTec.OCR
                     var content = new System.Text.StringBuilder("/Artifact BMC\nq\n" + F(width) + " 0 0 " + F(height) + " 0 0 cm\n/Im1 Do\nQ\nEMC\n");
                     var mcids = new List<int>();
                     int mcid = 0, pageStruct = b.Reserve();
-                    allLines.Add(pageStruct);
-                    var lineRefs = new List<int>();
+                    pageParts.Add(pageStruct);
+                    var blockRefs = new List<int>();
                     foreach (var block in LayoutAnalyzer.Analyze(page).OrderBy(x => x.ReadingOrder))
                     {
                         int blockRef = b.Reserve();
-                        lineRefs.Add(blockRef);
+                        blockRefs.Add(blockRef);
                         if (block.Type == "Table")
                         {
                             var rows = new List<int>(); int rowIndex = 0;
@@ -123,7 +123,7 @@ namespace WelsaTec.OCR
                             b.Set(blockRef, "<< /Type /StructElem /S /" + role + " /P " + pageStruct + " 0 R /Pg " + pageIds[i] + " 0 R /K [" + Refs(spans) + "] >>");
                         }
                     }
-                    b.Set(pageStruct, "<< /Type /StructElem /S /Part /P " + sect + " 0 R /Pg " + pageIds[i] + " 0 R /K [" + Refs(lineRefs) + "] >>");
+                    b.Set(pageStruct, "<< /Type /StructElem /S /Part /P " + document + " 0 R /Pg " + pageIds[i] + " 0 R /K [" + Refs(blockRefs) + "] >>");
                     parentStreams.Add(mcids);
                     byte[] contentBytes = System.Text.Encoding.ASCII.GetBytes(content.ToString());
                     b.Objects[contentIds[i]].Body = "<< /Length " + contentBytes.Length + " >>";
@@ -151,8 +151,8 @@ namespace WelsaTec.OCR
             b.Set(outputIntent, "<< /Type /OutputIntent /S /GTS_PDFA1 /OutputConditionIdentifier (sRGB IEC61966-2.1) /Info (sRGB IEC61966-2.1) /DestOutputProfile " + icc + " 0 R >>");
             var nums = new System.Text.StringBuilder("["); for (int i = 0; i < parentStreams.Count; i++) nums.Append(i).Append(" [").Append(Refs(parentStreams[i])).Append("] "); nums.Append(']');
             b.Set(parentTree, "<< /Nums " + nums + " >>");
-            b.Set(sect, "<< /Type /StructElem /S /Document /P " + root + " 0 R /K [" + Refs(allLines) + "] >>");
-            b.Set(root, "<< /Type /StructTreeRoot /K " + sect + " 0 R /ParentTree " + parentTree + " 0 R /ParentTreeNextKey " + pages.Count + " >>");
+            b.Set(document, "<< /Type /StructElem /S /Document /P " + root + " 0 R /K [" + Refs(pageParts) + "] >>");
+            b.Set(root, "<< /Type /StructTreeRoot /K " + document + " 0 R /ParentTree " + parentTree + " 0 R /ParentTreeNextKey " + pages.Count + " >>");
             b.Set(pagesParent, "<< /Type /Pages /Count " + pages.Count + " /Kids [" + Refs(pageIds) + "] >>");
             b.Set(catalog, "<< /Type /Catalog /Pages " + pagesParent + " 0 R /Lang (en-US) /MarkInfo << /Marked true >> /StructTreeRoot " + root + " 0 R /Metadata " + xmp + " 0 R /OutputIntents [" + outputIntent + " 0 R] /ViewerPreferences << /DisplayDocTitle true >> >>");
             b.Set(info, "<< /Title (OCR document) /Creator (WelsaTec OCR) /Producer (WelsaTec OCR) /CreationDate (D:" + pdfDate + ") /ModDate (D:" + pdfDate + ") >>");

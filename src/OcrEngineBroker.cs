@@ -140,7 +140,7 @@ namespace WelsaTec.OCR
                     // A second recognition of a probe image is compared word by word with the
                     // first to get confidence scores.
                     IList<OcrResultData> probed = RecognizeRaw(probe, language, cacheFolder, token, "all");
-                    var first = System.Linq.Enumerable.FirstOrDefault(probed);
+                    var first = probed.FirstOrDefault();
                     if (first == null) ConfidenceCalibrator.AssignFallback(result.Words);
                     else ConfidenceCalibrator.Assign(result.Words, first.Words);
                 }

@@ -348,11 +348,11 @@ IList<OcrLanguage> SafeLanguages(){try{return engine.ListLanguages();}catch(Exce
 void AddClicked(object s,RoutedEventArgs e){var dialog=new OpenFileDialog{Multiselect=true,Filter=L.T("all_files")+"|*.png;*.jpg;*.jpeg;*.bmp;*.tif;*.tiff;*.gif;*.pdf|All files|*.*",InitialDirectory=Directory.Exists(settings.LastFolder)?settings.LastFolder:null};if(dialog.ShowDialog(this)==true)AddFiles(dialog.FileNames);}
 void ScanClicked(object s,RoutedEventArgs e){
 try{
-var WiaManager=Type.GetTypeFromProgID("WIA.DeviceManager");var CommonDialog=Type.GetTypeFromProgID("WIA.CommonDialog");
-if(CommonDialog==null || WiaManager==null) throw new InvalidOperationException("WIA-E001: "+L.T("wia_unavailable"));
-dynamic manager=Activator.CreateInstance(WiaManager);
+var managerType=Type.GetTypeFromProgID("WIA.DeviceManager");var dialogType=Type.GetTypeFromProgID("WIA.CommonDialog");
+if(dialogType==null || managerType==null) throw new InvalidOperationException("WIA-E001: "+L.T("wia_unavailable"));
+dynamic manager=Activator.CreateInstance(managerType);
 if((int)manager.DeviceInfos.Count==0) throw new InvalidOperationException("WIA-E003: "+L.T("wia_no_device"));
-dynamic dialog=Activator.CreateInstance(CommonDialog);
+dynamic dialog=Activator.CreateInstance(dialogType);
 // Scanner device, colour intent, maximum quality, JPEG format; the device selection and scanner dialogs are shown.
 dynamic result=dialog.ShowAcquireImage(1,1,131072,"{B96B3CAE-0728-11D3-9D7B-0000F81EF32E}",true,true,false);
 if(result==null){status.Text=L.T("wia_cancelled");return;}
@@ -375,10 +375,10 @@ using(var bitmap=new System.Drawing.Bitmap(p.ImagePath)){bitmap.RotateFlip(clock
 foreach(var word in p.Words){double ox=word.X,oy=word.Y,ow=word.Width,oh=word.Height;if(clockwise){word.X=h-oy-oh;word.Y=ox;}else{word.X=oy;word.Y=w-ox-ow;}word.Width=oh;word.Height=ow;}
 // Layout regions go through the same transform as the words, so they stay over the same content
 // after rotating. A null region list is treated as empty.
-foreach(var region in p.Regions??new System.Collections.Generic.List<WelsaTec.OCR.OcrRegion>()){double rx=region.X,ry=region.Y,rw=region.Width,rh=region.Height;if(clockwise){region.X=h-ry-rh;region.Y=rx;}else{region.X=ry;region.Y=w-rx-rw;}region.Width=rh;region.Height=rw;}
+foreach(var region in p.Regions??new List<OcrRegion>()){double rx=region.X,ry=region.Y,rw=region.Width,rh=region.Height;if(clockwise){region.X=h-ry-rh;region.Y=rx;}else{region.X=ry;region.Y=w-rx-rw;}region.Width=rh;region.Height=rw;}
 // The rotated bitmap is written as a new cache file rather than over the source, so an input the
 // user added is never changed. The page size in points swaps along with the pixel size.
-p.ImagePath=output;double unitW=p.PageWidthPoints;p.PageWidthPoints=p.PageHeightPoints;p.PageHeightPoints=unitW;preview.Page=p;pageMeta.Text=p.Words.Count+" "+L.T("words");status.Text=L.T(clockwise?"rotate_right":"rotate_left");
+p.ImagePath=output;double widthPoints=p.PageWidthPoints;p.PageWidthPoints=p.PageHeightPoints;p.PageHeightPoints=widthPoints;preview.Page=p;pageMeta.Text=p.Words.Count+" "+L.T("words");status.Text=L.T(clockwise?"rotate_right":"rotate_left");
 }
 void SaveProject(object s,RoutedEventArgs e){if(pages.Count==0){status.Text=L.T("no_page");return;}
 var dialog=new SaveFileDialog{Title=L.T("save_project"),Filter="WelsaTec OCR project|*.uvocr",FileName="OCR-project-"+DateTime.Now.ToString("yyyyMMdd-HHmm")+".uvocr",DefaultExt=".uvocr",AddExtension=true,InitialDirectory=Directory.Exists(settings.LastFolder)?settings.LastFolder:null};
@@ -480,7 +480,7 @@ void ReplaceInputPages(string input,string original,int index,IList<OcrResultDat
 foreach(var old in pages.Where(p=>p.InputPath.Equals(input,StringComparison.OrdinalIgnoreCase)).ToList())pages.Remove(old);
 int added=0;
 foreach(var item in results??new List<OcrResultData>()){
-var page=new OcrPage{InputPath=input,SourcePath=original,ImagePath=item.ImagePath,PixelWidth=item.Width,PixelHeight=item.Height,PageWidthPoints=item.PageWidthPoints,PageHeightPoints=item.PageHeightPoints,Angle=item.Angle,Words=item.Words??new System.Collections.Generic.List<OcrWord>(),Regions=item.Regions??new System.Collections.Generic.List<OcrRegion>(),Processing=item.Processing??new PreprocessOptions(),Text=item.Text??"",OriginalText=item.Text??"",Status=String.IsNullOrEmpty(item.Error)?L.T("done"):L.T("failed")+": "+item.Error};
+var page=new OcrPage{InputPath=input,SourcePath=original,ImagePath=item.ImagePath,PixelWidth=item.Width,PixelHeight=item.Height,PageWidthPoints=item.PageWidthPoints,PageHeightPoints=item.PageHeightPoints,Angle=item.Angle,Words=item.Words??new List<OcrWord>(),Regions=item.Regions??new List<OcrRegion>(),Processing=item.Processing??new PreprocessOptions(),Text=item.Text??"",OriginalText=item.Text??"",Status=String.IsNullOrEmpty(item.Error)?L.T("done"):L.T("failed")+": "+item.Error};
 // The inserts go in order index, index+1 and so on, which keeps the engine's page order within the
 // document.
 pages.Insert(Math.Min(index+added++,pages.Count),page);
@@ -653,12 +653,12 @@ status.Text=L.T("dictionary_saved")+" — "+(userDictionary.Count-before);
 void ExportClicked(object s,RoutedEventArgs e){
 // Export includes only pages whose bitmap still exists. Placeholder pages for cancelled or waiting
 // PDFs have no ImagePath and are therefore left out.
-var folder=pages.Where(p=>!String.IsNullOrEmpty(p.ImagePath)&&File.Exists(p.ImagePath)).ToList();
-if(folder.Count==0){status.Text=L.T("no_page");return;}
+var exportPages=pages.Where(p=>!String.IsNullOrEmpty(p.ImagePath)&&File.Exists(p.ImagePath)).ToList();
+if(exportPages.Count==0){status.Text=L.T("no_page");return;}
 string format=exportFormat.SelectedItem as String??"TXT";string ext=ExportWriter.Extension(format);
 var dialog=new SaveFileDialog{Title=L.T("save"),Filter=format+"|*"+ext,FileName="OCR-"+DateTime.Now.ToString("yyyyMMdd-HHmm")+ext,DefaultExt=ext,AddExtension=true,InitialDirectory=Directory.Exists(settings.LastFolder)?settings.LastFolder:null};
 if(dialog.ShowDialog(this)!=true)return;
-try{ExportWriter.Save(dialog.FileName,format,folder);status.Text=L.T("save")+" — "+dialog.FileName;
+try{ExportWriter.Save(dialog.FileName,format,exportPages);status.Text=L.T("save")+" — "+dialog.FileName;
 settings.LastFolder=Path.GetDirectoryName(dialog.FileName);settings.Save();}
 catch(Exception ex){MessageBox.Show(this,ex.Message,L.T("app"),MessageBoxButton.OK,MessageBoxImage.Error);}
 }
@@ -699,10 +699,10 @@ static void CleanupAbandonedSessions(string root){
 try{
 if(!Directory.Exists(root))return;
 foreach(var folder in Directory.GetDirectories(root,"session-*")){
-string mutex=Path.Combine(folder,".lock");
+string lockFile=Path.Combine(folder,".lock");
 // Opening .lock with FileShare.None succeeds only when no running instance holds it. That folder
 // is then treated as abandoned and deleted. If the file is held, the exception skips the folder.
-try{using(new FileStream(mutex,FileMode.OpenOrCreate,FileAccess.ReadWrite,FileShare.None)){} Directory.Delete(folder,true);}catch{}
+try{using(new FileStream(lockFile,FileMode.OpenOrCreate,FileAccess.ReadWrite,FileShare.None)){} Directory.Delete(folder,true);}catch{}
 }
 }catch{}
 }
@@ -773,7 +773,7 @@ if(b!=null){b.Background=SystemColors.WindowBrush;b.BorderBrush=SystemColors.Win
 var text=node as TextBlock;
 if(text!=null)text.Foreground=SystemColors.WindowTextBrush;
 foreach(object child in LogicalTreeHelper.GetChildren(node)){
-var child_d=child as DependencyObject; if(child_d!=null)ApplyHighContrast(child_d);
+var childNode=child as DependencyObject; if(childNode!=null)ApplyHighContrast(childNode);
 }
 }
 }
